@@ -286,11 +286,11 @@ namespace renrilix.FastDecals
                 float alpha;
                 if (q > mPreviousDecalIndex)
                 {
-                  alpha = 1 - (float)(mMaxDecalCount - q + mPreviousDecalIndex) / (float)mMaxDecalCount;
+                  alpha = 1 - (float)(mMaxDecalCount - q + mPreviousDecalIndex) / mMaxDecalCount;
                 }
                 else if (q < mPreviousDecalIndex)
                 {
-                  alpha = 1 - (float)(mPreviousDecalIndex - q) / (float)mMaxDecalCount;
+                  alpha = 1 - (float)(mPreviousDecalIndex - q) / mMaxDecalCount;
                 }
                 else
                 {
@@ -370,7 +370,7 @@ namespace renrilix.FastDecals
 
         if (mShouldDraw || mType == RenderingMode.Aging || mType == RenderingMode.FIFO)
         {
-          UnityEngine.Graphics.DrawMesh(mesh, mSpaceMode == SpaceMode.LocalSpace && mParent != null ? mParent.localToWorldMatrix : Matrix4x4.identity, material, 0);
+          Graphics.DrawMesh(mesh, mSpaceMode == SpaceMode.LocalSpace && mParent != null ? mParent.localToWorldMatrix : Matrix4x4.identity, material, 0);
           mShouldDraw = false;
         }
       }
@@ -402,10 +402,9 @@ namespace renrilix.FastDecals
     public string GetProductName()
     {
       object[] attributes = Assembly.GetExecutingAssembly().GetCustomAttributes(typeof(AssemblyProductAttribute), false);
-      AssemblyProductAttribute attribute = null;
       if (attributes.Length > 0)
       {
-        attribute = attributes[0] as AssemblyProductAttribute;
+        AssemblyProductAttribute attribute = attributes[0] as AssemblyProductAttribute;
         if (attribute != null)
         {
           return attribute.Product;

@@ -5,7 +5,7 @@ using UnityEngine;
 public class FastDecalsAtlasBase : MonoBehaviour
 {
   public const string kDefaultGeneratedPath = "FastDecals/Generated";
-  public FastDecalsAtlasBase.TextureSource[] atlasItems;
+  public TextureSource[] atlasItems;
   public Texture2D atlasTexture;
   public int atlasPadding = 2;
   public TextureCompression atlasTextureCompression = TextureCompression.Uncompressed;
@@ -46,10 +46,10 @@ public class FastDecalsAtlasBase : MonoBehaviour
 
     if (rects != null)
     {
-      atlasItems = new FastDecalsAtlasBase.TextureSource[rects.Length];
+      atlasItems = new TextureSource[rects.Length];
       for (int rectIndex = 0; rectIndex < rects.Length; rectIndex++)
       {
-        atlasItems[rectIndex] = new FastDecalsAtlasBase.TextureSource();
+        atlasItems[rectIndex] = new TextureSource();
 
         atlasItems[rectIndex].name = names == null || rectIndex >= names.Length || names[rectIndex] == null ? "AtlasItem" + rectIndex : names[rectIndex];
         atlasItems[rectIndex].textureOffset.x = rects[rectIndex].xMin;
