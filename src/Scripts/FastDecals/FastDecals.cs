@@ -329,16 +329,16 @@ namespace renrilix.FastDecals
 
           if (mType == RenderingMode.ArrayCopy || mType == RenderingMode.BlockCopy)
           {
-            int quadCount = mNextDecalIndex * 6;
+            int triangleIndexCount = mNextDecalIndex * 6;
 
-            int[] copy = new int[quadCount];
+            int[] copy = new int[triangleIndexCount];
             if (mType == RenderingMode.BlockCopy)
             {
-              System.Buffer.BlockCopy(mTriangles, 0, copy, 0, 4 * quadCount);
+              System.Buffer.BlockCopy(mTriangles, 0, copy, 0, 4 * triangleIndexCount);
             }
             else if (mType == RenderingMode.ArrayCopy)
             {
-              System.Array.Copy(mTriangles, copy, quadCount);
+              System.Array.Copy(mTriangles, copy, triangleIndexCount);
             }
 
             mesh.Clear();
